@@ -1,0 +1,11 @@
+namespace Melmedex.Application.Azure
+{
+    public class Token
+    {
+        public string access_token { get; set; }
+        public string token_type { get; set; }
+        public int expires_in { get; set; }
+        public string userName { get; set; }
+
+    }
+}

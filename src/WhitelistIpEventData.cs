@@ -1,0 +1,7 @@
+using Melmedex.Workflows.Core.Runtime;
+
+namespace Melmedex.Application.Azure
+{
+    public class WhitelistIpEventData : CustomEventData
+    { }
+}
