@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
+using IdentityModel.Client;
 namespace Melmedex.Application.Azure
 {
 	/// <summary>

@@ -7,6 +7,14 @@ namespace Melmedex.Application.Azure
   /// </summary>
   public class BlobSessionDataStoreSettings : DataStoreSettings
   {
+    /// <summary>
+    /// Points these settings at BlobSessionDataStore as the store type they create.
+    /// </summary>
+    public BlobSessionDataStoreSettings()
+    {
+      Type = Tools.Common.TypeExtensions.GetTypeAndAssemblyName(typeof(BlobSessionDataStore));
+    }
+
     public string ContainerUri
     {
       get;

@@ -9,6 +9,7 @@ using System.Security.Cryptography;
 using System;
 using System.IO;
 using System.Net.Http;
+using IdentityModel.Client;
 using Newtonsoft.Json;
 using Melmedex.HPC.Users;
 using Melmedex.Resource.Core;

@@ -1,0 +1,33 @@
+using System;
+using System.Collections.Concurrent;
+using Melmedex.Tools.Common;
+
+namespace Melmedex.DataModel.Core
+{
+    public class DataStoreServiceSettings : ServiceSettings
+    {
+        public DataStoreServiceSettings()
+        {
+            Type = typeof(DataStoreService).GetTypeAndAssemblyName();
+            ServiceType = Type;
+        }
+    }
+
+    /// <summary>
+    /// Makes data stores from their settings' Type; a store asked for again by the same id is the
+    /// one made first.
+    /// </summary>
+    public class DataStoreService : Service
+    {
+        private ConcurrentDictionary<string, DataStore> _stores = new ConcurrentDictionary<string, DataStore>();
+
+        public DataStoreService(DataStoreServiceSettings settings) : base(settings)
+        {
+        }
+
+        public DataStore Create(string id, DataStoreSettings settings)
+        {
+            return _stores.GetOrAdd(id, _ => (DataStore)Activator.CreateInstance(System.Type.GetType(settings.Type, true), settings));
+        }
+    }
+}

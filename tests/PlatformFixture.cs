@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Generic;
+using Melmedex.Application.Azure;
+using Melmedex.Application.Core;
+using Melmedex.DataModel.Core;
+using Melmedex.HPC.Users;
+using Melmedex.Monitoring.Core;
+using Melmedex.Permissions.Core;
+using Melmedex.Resource.Core;
+using Melmedex.Tools.Common;
+using Melmedex.Workflows.Core;
+using MongoDb;
+using PrivateAzureTools;
+using Xunit;
+
+namespace Melmedex.Application.Azure.Tests
+{
+    /// <summary>
+    /// Registers the platform's services and the module's from settings, as the platform does,
+    /// against Azurite and the stand-in server that stubs/run starts.
+    /// </summary>
+    public class PlatformFixture
+    {
+        public const string Azurite = "UseDevelopmentStorage=true";
+        public const string ApiToken = "standin-token";
+        public static readonly string StandIn = "http://127.0.0.1:" + (Environment.GetEnvironmentVariable("STANDIN_PORT") ?? "10050");
+
+        public PlatformFixture()
+        {
+            var storages = new List<StorageInfo>()
+            {
+                new StorageInfo() { Name = "east1", Region = "eastus", ConnectionString = Azurite },
+                new StorageInfo() { Name = "secure1", Region = "secure", ConnectionString = Azurite },
+                new StorageInfo() { Name = "userfiles", Region = "archive", ConnectionString = Azurite },
+            };
+            var settings = new ServiceSettings[]
+            {
+                new MonitorSettings(),
+                new DataStoreServiceSettings(),
+                new ServiceConfigurationsSettings()
+                {
+                    ApiEndPoints = { ["Azure"] = StandIn + "/api/" },
+                    Tokens = { ["Azure"] = ApiToken }
+                },
+                new AzureDbServiceSettings()
+                {
+                    Storages = storages,
+                    RegionConfigs =
+                    {
+                        new RegionConfig() { Region = "secure", EncryptionLevel = EncryptionLevel.MandatoryClientsideEncryption },
+                        new RegionConfig() { Region = "eastus", CustomerId = "stingy", StopIfNoInternalCredits = true },
+                    },
+                    Queues = { new AzureQueue() { Name = "q1", ImageName = "img1" }, new AzureQueue() { Name = "cluster", ImageName = "img1", IsCluster = true } },
+                    Images = { new AzureImage() { Name = "img1", Region = "eastus" } },
+                    BatchAccounts = { new BatchAccountInfo() { Region = "eastus", Url = "https://batch-east.test", Name = "batch", Key = "key" } },
+                },
+                new AzureStorageHelperSettings(),
+                new UserManagerSettings() { CustomerIds = { ["alice"] = "acme", ["carol"] = "stingy", ["dave"] = "stingy" } },
+                new PermissionsServiceSettings(),
+                new ResourceManagerSettings() { Credits = { ["stingy"] = new Dictionary<string, double>() { ["AEU"] = 0 } } },
+                new DecryptorServiceSettings()
+                {
+                    Plugins =
+                    {
+                        ["acc"] = typeof(ACCKeyDecryptorPlugin).GetTypeAndAssemblyName(),
+                        ["cert"] = typeof(AzureBatchCertificateDecryptorPlugin).GetTypeAndAssemblyName(),
+                        ["remote"] = typeof(RemoteAccKeyDecryptorPlugin).GetTypeAndAssemblyName(),
+                    }
+                },
+                new AzureSessionManagerSettings() { KeyVaultUrl = StandIn },
+                new ApplicationsServiceSettings()
+                {
+                    Applications =
+                    {
+                        new Core.Application() { Id = "app1", Name = "Solver", Version = "1.0" },
+                        new Core.Application() { Id = "paid", Name = "Paid", Version = "1.0", ShouldCheckInternalCredits = true },
+                    }
+                },
+            };
+            foreach (var s in settings)
+                ServiceCollection.Instance.AddServiceAsync(s).Wait();
+        }
+
+        public AzureSessionManager Sessions => ServiceCollection.Instance.GetService<AzureSessionManager>();
+
+        /// <summary>
+        /// A new session of app1 for the user, in the region, made as the platform makes it.
+        /// </summary>
+        public AzureSession NewSession(string userId = "alice", string region = "eastus")
+        {
+            var apps = ServiceCollection.Instance.GetService<ApplicationsService>();
+            var options = new Dictionary<string, object>() { ["region"] = region };
+            return (AzureSession)apps.InitSessionAsync("test", apps.GetApplication("app1"), userId, "tests", options).Result;
+        }
+    }
+
+    [CollectionDefinition("Platform")]
+    public class PlatformCollection : ICollectionFixture<PlatformFixture>
+    {
+    }
+}
