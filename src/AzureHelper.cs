@@ -56,9 +56,8 @@ namespace Melmedex.Application.Azure
         {
             // get storage handle a target container id + blob path
             CloudBlockBlob blockBlob = new CloudBlobContainer(new Uri(session.ContainerUri)).GetBlockBlobReference(blobName);
-            // OpenWrite does not truncate, so a longer existing file keeps its old trailing bytes
-            // after the download.
-            using (FileStream outputStream = File.OpenWrite(targetPath))
+            // Create truncates an existing file, so no old trailing bytes stay after the download.
+            using (FileStream outputStream = File.Create(targetPath))
             {
                 await blockBlob.DownloadToStreamAsync(outputStream);
             }
@@ -530,7 +529,7 @@ namespace Melmedex.Application.Azure
 
                         // Once the .gz has been inflated into pName, the ".part" download is
                         // removed.
-                        if (fileUnzip && fi.Exists)
+                        if (fileUnzip && File.Exists(fi.FullName))
                             fi.Delete();
 
                         if (session != null) session.LogDebugMessageAsync(file.Name + " downloaded.");

@@ -16,7 +16,8 @@ namespace Melmedex.Application.Azure
   public static class CryptographyHelper
   {
     /// <summary>
-    /// Creates an RSA instance from the session's public key, but always returns null.
+    /// Encrypts the key with the session's public key (RSA-OAEP, SHA-1), the padding
+    /// AzureSessionManager.DecryptSymmetricKeyAsync undoes.
     /// </summary>
     public static byte[] EncryptSymmetricKey(this AzureSession session, byte[] key)
     {
@@ -25,9 +26,7 @@ namespace Melmedex.Application.Azure
       RSA r = RSA.Create();
       r.ImportParameters(p);
 
-
-
-      return null;
+      return r.Encrypt(key, RSAEncryptionPadding.OaepSHA1);
     }
   }
 }

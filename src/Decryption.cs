@@ -68,12 +68,11 @@ namespace Melmedex.Application.Azure
             }
         }
         /// <summary>
-        /// Returns null, not a completed task, when no log function was given; awaiting that result
-        /// would throw.
+        /// Returns a completed task when no log function was given.
         /// </summary>
         public Task LogMessageAsync(string message)
         {
-            return _logFct?.Invoke(message);
+            return _logFct?.Invoke(message) ?? Task.CompletedTask;
         }
 
         public void Dispose()

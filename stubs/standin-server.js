@@ -46,6 +46,8 @@ function formFields(req, body) {
 function handleKeys(req, res, parts, body) {
   const [name, second, third] = parts;
   const versions = keys.get(name) || [];
+  // KeyVaultClient first sends each request without its body, looking for an auth challenge.
+  if (req.method === 'POST' && !body) return send(res, 400, { error: { code: 'BadParameter', message: 'The request has no body.' } });
   if (req.method === 'POST' && second === 'create') {
     const { privateKey, publicKey } = crypto.generateKeyPairSync('rsa', { modulusLength: 2048 });
     const entry = { version: crypto.randomBytes(16).toString('hex'), privateKey, jwk: publicKey.export({ format: 'jwk' }), created: Math.floor(Date.now() / 1000) };
