@@ -77,9 +77,8 @@ namespace Melmedex.Application.Azure
 
     public override object GetObjectById(string objectId, Type type)
     {
-      // The blob reference is built from the directory alone, so objectId does not select the blob
-      // here.
-      var blob = _container.GetBlockBlobReference(_directory);
+      // Each object is its own blob under the directory, named by its id.
+      var blob = _container.GetBlockBlobReference(_directory + "/" + objectId);
       if (blob.ExistsAsync().Result)
       {
         return BsonSerializer.Deserialize(blob.DownloadTextAsync().Result, type);
@@ -196,7 +195,7 @@ namespace Melmedex.Application.Azure
 
     public override void StoreObject(string objectId, object obj)
     {
-      var blob = _container.GetBlockBlobReference(_directory);
+      var blob = _container.GetBlockBlobReference(_directory + "/" + objectId);
       // The object is written as JSON text, which the reads parse back with BsonSerializer.
       var txt = obj.ToBsonDocument().ToJson();
 
@@ -213,7 +212,7 @@ namespace Melmedex.Application.Azure
 
     public override void DeleteObject(string objectId)
     {
-      var blob = _container.GetBlockBlobReference(_directory);
+      var blob = _container.GetBlockBlobReference(_directory + "/" + objectId);
 
       blob.DeleteIfExistsAsync().Wait();
     }

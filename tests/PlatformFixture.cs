@@ -22,6 +22,11 @@ namespace Melmedex.Application.Azure.Tests
     public class PlatformFixture
     {
         public const string Azurite = "UseDevelopmentStorage=true";
+        /// <summary>
+        /// The same Azurite account through "localhost", so that links show which storage made them.
+        /// </summary>
+        public const string AzuriteByName = "DefaultEndpointsProtocol=http;AccountName=devstoreaccount1;"
+            + "AccountKey=Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==;BlobEndpoint=http://localhost:10000/devstoreaccount1;";
         public const string ApiToken = "standin-token";
         public static readonly string StandIn = "http://127.0.0.1:" + (Environment.GetEnvironmentVariable("STANDIN_PORT") ?? "10050");
 
@@ -31,7 +36,7 @@ namespace Melmedex.Application.Azure.Tests
             {
                 new StorageInfo() { Name = "east1", Region = "eastus", ConnectionString = Azurite },
                 new StorageInfo() { Name = "secure1", Region = "secure", ConnectionString = Azurite },
-                new StorageInfo() { Name = "userfiles", Region = "archive", ConnectionString = Azurite },
+                new StorageInfo() { Name = "userfiles", Region = "archive", ConnectionString = AzuriteByName },
             };
             var settings = new ServiceSettings[]
             {
@@ -76,6 +81,7 @@ namespace Melmedex.Application.Azure.Tests
                         new Core.Application() { Id = "paid", Name = "Paid", Version = "1.0", ShouldCheckInternalCredits = true },
                     }
                 },
+                new AzureBlobStorageApiSettings(),
             };
             foreach (var s in settings)
                 ServiceCollection.Instance.AddServiceAsync(s).Wait();

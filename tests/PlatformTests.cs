@@ -26,6 +26,7 @@ namespace Melmedex.Application.Azure.Tests
         public string Version { get; set; }
         public Tag Main { get; set; } = new Tag();
         public List<Tag> Tags { get; set; } = new List<Tag>();
+        public List<string> Labels { get; set; } = new List<string>();
         public Dictionary<string, string> Props { get; set; } = new Dictionary<string, string>();
     }
 

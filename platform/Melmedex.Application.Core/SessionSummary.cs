@@ -38,9 +38,18 @@ namespace Melmedex.Application.Core
         public string CustomerId { get; set; }
         public List<object> Resources { get; set; } = new List<object>();
 
+        /// <summary>
+        /// The summary as it is read now, as from the database: later changes to the stored one
+        /// leave this copy (and its Resources list) as they were.
+        /// </summary>
         public static SessionSummary Get(string sessionId)
         {
-            return ServiceCollection.Instance.GetService<SessionManager>().SessionSummaryStore.GetObjectById<SessionSummary>(sessionId);
+            var stored = ServiceCollection.Instance.GetService<SessionManager>().SessionSummaryStore.GetObjectById<SessionSummary>(sessionId);
+            if (stored == null)
+                return null;
+            var copy = (SessionSummary)stored.MemberwiseClone();
+            copy.Resources = new List<object>(stored.Resources);
+            return copy;
         }
 
         /// <summary>

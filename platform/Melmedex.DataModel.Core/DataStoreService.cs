@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using Melmedex.Tools.Common;
+using MongoDB.Bson.Serialization;
+using MongoDB.Bson.Serialization.Serializers;
 
 namespace Melmedex.DataModel.Core
 {
@@ -20,6 +22,15 @@ namespace Melmedex.DataModel.Core
     public class DataStoreService : Service
     {
         private ConcurrentDictionary<string, DataStore> _stores = new ConcurrentDictionary<string, DataStore>();
+
+        /// <summary>
+        /// Stores serialize the platform's objects through BSON: its own types are allowed beside
+        /// the driver's defaults.
+        /// </summary>
+        static DataStoreService()
+        {
+            BsonSerializer.RegisterSerializer(new ObjectSerializer(type => ObjectSerializer.DefaultAllowedTypes(type) || !(type.Namespace ?? "").StartsWith("System")));
+        }
 
         public DataStoreService(DataStoreServiceSettings settings) : base(settings)
         {
