@@ -79,7 +79,20 @@ namespace Melmedex.Application.Azure.Tests
                     {
                         new Core.Application() { Id = "app1", Name = "Solver", Version = "1.0" },
                         new Core.Application() { Id = "paid", Name = "Paid", Version = "1.0", ShouldCheckInternalCredits = true },
+                        new Core.Application() { Id = "deploy", Name = "ByolDeploy", Version = "2.0" },
+                        new Core.Application() { Id = "destroy", Name = "ByolDestroy", Version = "2.0" },
                     }
+                },
+                new ExternalUrisServiceSettings() { Uris = { ["DeploymentController"] = "https://platform.test/deployment" } },
+                new AzureDeploymentServiceSettings()
+                {
+                    ByolApplicationName = "ByolDeploy", ByolApplicationVersion = "2.0",
+                    ByolDestroyApplicationName = "ByolDestroy", ByolDestroyApplicationVersion = "2.0",
+                    ByolUserId = "byol-admin", ByolQueueName = "q1"
+                },
+                new AzureFunctionTriggererServiceSettings()
+                {
+                    AzureFunctions = { ["resize"] = new AzureFunctionInfo() { AppName = "imaging", FunctionName = "Resize", FunctionKey = "fkey" } }
                 },
                 new AzureBlobStorageApiSettings(),
             };

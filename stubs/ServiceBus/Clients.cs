@@ -108,6 +108,7 @@ namespace Microsoft.Azure.ServiceBus
     public class TopicClient
     {
         private BrokerTopic _topic;
+        private bool _closed;
 
         public TopicClient(string connectionString, string entityPath)
         {
@@ -116,6 +117,8 @@ namespace Microsoft.Azure.ServiceBus
 
         public Task SendAsync(Message message)
         {
+            if (_closed)
+                throw new ObjectDisposedException(nameof(TopicClient));
             _topic.Send(message);
             return Task.CompletedTask;
         }
@@ -134,8 +137,12 @@ namespace Microsoft.Azure.ServiceBus
             return Task.CompletedTask;
         }
 
+        /// <summary>
+        /// Nothing can be sent once closed.
+        /// </summary>
         public Task CloseAsync()
         {
+            _closed = true;
             return Task.CompletedTask;
         }
     }
