@@ -27,7 +27,7 @@ namespace Melmedex.Application.Azure.Tests
         /// </summary>
         public const string AzuriteByName = "DefaultEndpointsProtocol=http;AccountName=devstoreaccount1;"
             + "AccountKey=Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==;BlobEndpoint=http://localhost:10000/devstoreaccount1;";
-        public const string ApiToken = "standin-token";
+        public static readonly string ApiToken = Environment.GetEnvironmentVariable("STANDIN_API_TOKEN") ?? "standin-token";
         public static readonly string StandIn = "http://127.0.0.1:" + (Environment.GetEnvironmentVariable("STANDIN_PORT") ?? "10050");
 
         public PlatformFixture()

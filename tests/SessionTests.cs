@@ -150,6 +150,9 @@ namespace Melmedex.Application.Azure.Tests
                 pool.Id = "pool-" + id;
                 await pool.CommitAsync();
             }
+            var clusterPool = client.PoolOperations.CreatePool();
+            clusterPool.Id = "cpool-" + session.GetId();
+            await clusterPool.CommitAsync();
             var container = new CloudBlobContainer(new Uri(session.ContainerUri));
             foreach (var name in new[] { "enc/a.txt", "enc/sub/b.txt", "file.txt" })
             {
@@ -163,11 +166,13 @@ namespace Melmedex.Application.Azure.Tests
             var encryption = new EncryptionResourceInfo() { File = "file.txt", Folder = "enc", ServiceKeys = new List<string>() { "acc_k1" }, CertificateToDelete = "cert1" };
             _platform.Sessions.SessionSummaryStore.PushToPropertyList(session.GetId(), "Resources", vm);
             _platform.Sessions.SessionSummaryStore.PushToPropertyList(session.GetId(), "Resources", encryption);
+            _platform.Sessions.SessionSummaryStore.PushToPropertyList(session.GetId(), "Resources", new VMResourceInfo() { Queue = "cluster", JobName = "cjob", PoolName = clusterPool.Id });
 
             await _platform.Sessions.CleanResourcesAsync(session);
 
             Assert.Equal("job-other", client.JobOperations.ListJobs().Single(j => j.Id.StartsWith("job-")).Id);
             Assert.Equal("pool-other", client.PoolOperations.ListPools().Single(p => p.Id.StartsWith("pool-")).Id);
+            Assert.Contains(client.PoolOperations.ListPools(), p => p.Id == clusterPool.Id);
             foreach (var name in new[] { "enc/a.txt", "enc/sub/b.txt", "file.txt" })
             {
                 var blob = container.GetBlockBlobReference(name);
@@ -176,7 +181,8 @@ namespace Melmedex.Application.Azure.Tests
             }
             var resources = SessionSummary.Get(session.GetId()).Resources;
             Assert.Same(vm, resources[0]);
-            Assert.Equal(("cert1", null), (((EncryptionResourceInfo)resources[1]).CertificateToDelete, ((EncryptionResourceInfo)resources[1]).File));
+            var certificate = resources.OfType<EncryptionResourceInfo>().Single();
+            Assert.Equal(("cert1", null), (certificate.CertificateToDelete, certificate.File));
             var stats = ServiceCollection.Instance.GetService<DataStoreService>().Create(StatsHelper.StoreName, new MemoryDataStoreSettings());
             Assert.Equal("q1", stats.GetObjectById<AnalyticsSessionSummary>(session.GetId()).QueueName);
         }

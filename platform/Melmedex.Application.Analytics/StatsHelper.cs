@@ -14,7 +14,6 @@ namespace Melmedex.Application.Analytics
         public string CustomerId { get; set; }
         public string QueueName { get; set; }
         public string ImageName { get; set; }
-        public int ResourceCount { get; set; }
     }
 
     public static class StatsHelper
@@ -35,8 +34,7 @@ namespace Melmedex.Application.Analytics
                 SessionId = summary.SessionId,
                 CustomerId = summary.CustomerId,
                 QueueName = queue?.Name,
-                ImageName = image?.Name,
-                ResourceCount = summary.Resources.Count
+                ImageName = image?.Name
             });
         }
     }
