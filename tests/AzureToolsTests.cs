@@ -65,12 +65,8 @@ namespace Melmedex.Application.Azure.Tests
             var client = BatchClient.Open(new BatchSharedKeyCredentials(account.Url, account.Name, account.Key));
             foreach (var id in new[] { "run1-job", "run1-job2", "other-run1" })
             {
-                var job = client.JobOperations.CreateJob();
-                job.Id = id;
-                await job.CommitAsync();
-                var pool = client.PoolOperations.CreatePool();
-                pool.Id = id;
-                await pool.CommitAsync();
+                await PlatformFixture.AddBatchItemAsync(client.JobOperations.CreateJob(), id);
+                await PlatformFixture.AddBatchItemAsync(client.PoolOperations.CreatePool(), id);
             }
 
             var helper = new BatchHelper(account);

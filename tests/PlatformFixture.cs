@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Net.Http;
+using System.Threading.Tasks;
 using Melmedex.Application.Azure;
 using Melmedex.Application.Core;
 using Melmedex.DataModel.Core;
@@ -9,6 +11,7 @@ using Melmedex.Permissions.Core;
 using Melmedex.Resource.Core;
 using Melmedex.Tools.Common;
 using Melmedex.Workflows.Core;
+using Microsoft.Azure.Batch;
 using MongoDb;
 using PrivateAzureTools;
 using Xunit;
@@ -98,6 +101,28 @@ namespace Melmedex.Application.Azure.Tests
             };
             foreach (var s in settings)
                 ServiceCollection.Instance.AddServiceAsync(s).Wait();
+        }
+
+        /// <summary>
+        /// Puts what the platform's API knows (a session, a blob key) to the stand-in server.
+        /// </summary>
+        public static async Task PutToApiAsync(string pathAndQuery, string body)
+        {
+            using (var client = new HttpClient())
+            {
+                var put = new HttpRequestMessage(HttpMethod.Put, StandIn + "/api/" + pathAndQuery) { Content = new StringContent(body) };
+                put.Headers.Add("Authorization", "Bearer " + ApiToken);
+                (await client.SendAsync(put)).EnsureSuccessStatusCode();
+            }
+        }
+
+        /// <summary>
+        /// Adds a new Batch job or pool, with the id, to its account.
+        /// </summary>
+        public static Task AddBatchItemAsync(BatchItem item, string id)
+        {
+            item.Id = id;
+            return item.CommitAsync();
         }
 
         public AzureSessionManager Sessions => ServiceCollection.Instance.GetService<AzureSessionManager>();

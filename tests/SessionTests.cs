@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Melmedex.Application.Analytics;
@@ -143,16 +142,11 @@ namespace Melmedex.Application.Azure.Tests
             var client = BatchClient.Open(new BatchSharedKeyCredentials("https://batch-east.test", "batch", "key"));
             foreach (var id in new[] { session.GetId(), "other" })
             {
-                var job = client.JobOperations.CreateJob();
-                job.Id = "job-" + id;
-                await job.CommitAsync();
-                var pool = client.PoolOperations.CreatePool();
-                pool.Id = "pool-" + id;
-                await pool.CommitAsync();
+                await PlatformFixture.AddBatchItemAsync(client.JobOperations.CreateJob(), "job-" + id);
+                await PlatformFixture.AddBatchItemAsync(client.PoolOperations.CreatePool(), "pool-" + id);
             }
             var clusterPool = client.PoolOperations.CreatePool();
-            clusterPool.Id = "cpool-" + session.GetId();
-            await clusterPool.CommitAsync();
+            await PlatformFixture.AddBatchItemAsync(clusterPool, "cpool-" + session.GetId());
             var container = new CloudBlobContainer(new Uri(session.ContainerUri));
             foreach (var name in new[] { "enc/a.txt", "enc/sub/b.txt", "file.txt" })
             {
@@ -210,15 +204,8 @@ namespace Melmedex.Application.Azure.Tests
             var storeSettings = new AzureSessionDataStoreSettings() { Uri = PlatformFixture.StandIn + "/api", Token = PlatformFixture.ApiToken };
             var manager = (SessionManager)await platform.AddServiceAsync(new AzureClientSessionManagerSettings() { SessionStore = storeSettings });
             var session = new AzureSession() { _id = Guid.NewGuid().ToString("N"), StorageName = "east1" };
-            using (var client = new HttpClient())
-            {
-                var put = new HttpRequestMessage(HttpMethod.Put, storeSettings.Uri + "/session/" + session.GetId())
-                {
-                    Content = new StringContent(JsonConvert.SerializeObject(session, typeof(Session), new JsonSerializerSettings() { TypeNameHandling = TypeNameHandling.Auto }))
-                };
-                put.Headers.Add("Authorization", "Bearer " + PlatformFixture.ApiToken);
-                (await client.SendAsync(put)).EnsureSuccessStatusCode();
-            }
+            await PlatformFixture.PutToApiAsync("session/" + session.GetId(),
+                JsonConvert.SerializeObject(session, typeof(Session), new JsonSerializerSettings() { TypeNameHandling = TypeNameHandling.Auto }));
 
             Assert.Equal("east1", manager.GetSessionById<AzureSession>(session.GetId()).StorageName);
             Assert.Null(manager.GetSessionById("unknown"));

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net.Http;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -113,15 +112,8 @@ namespace Melmedex.Application.Azure.Tests
                 var blob = Container(session).GetBlockBlobReference(folder + "/secret.txt");
                 Assert.NotEqual("content of secret.txt", await blob.DownloadTextAsync());
                 Assert.True(blob.Metadata.ContainsKey(wrapper.Key));
-                using (var client = new HttpClient())
-                {
-                    var put = new HttpRequestMessage(HttpMethod.Put, PlatformFixture.StandIn + "/api/storage/sessionblobkey?session=" + session.GetId() + "&blob=" + folder + "/secret.txt")
-                    {
-                        Content = new StringContent(JsonConvert.SerializeObject(Tuple.Create(aes.Key, aes.IV)))
-                    };
-                    put.Headers.Add("Authorization", "Bearer " + PlatformFixture.ApiToken);
-                    (await client.SendAsync(put)).EnsureSuccessStatusCode();
-                }
+                await PlatformFixture.PutToApiAsync("storage/sessionblobkey?session=" + session.GetId() + "&blob=" + folder + "/secret.txt",
+                    JsonConvert.SerializeObject(Tuple.Create(aes.Key, aes.IV)));
 
                 var target = NewFolder();
                 var decryptor = ServiceCollection.Instance.GetService<DecryptorService>().CreateDecryptor();
