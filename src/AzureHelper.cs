@@ -190,9 +190,8 @@ namespace Melmedex.Application.Azure
                 else
                 {
                     var file = (CloudBlob)item;
-                    // Replace removes every occurrence of the folder prefix in the name, not just
-                    // the leading one.
-                    var fileName = folder != null ? file.Name.Replace(folder, "") : file.Name;
+                    // Every listed name starts with the folder prefix; the name is what follows it.
+                    var fileName = folder != null ? file.Name.Substring(folder.Length) : file.Name;
                     // Attributes are fetched one blob at a time, which adds one request per file.
                     // This is needed to read the size, the modified date and the encryption
                     // metadata.
@@ -383,9 +382,8 @@ namespace Melmedex.Application.Azure
 
                         // Each blob name is resolved under targetPath and rejected with an
                         // IOException if it would land outside it, for example a name holding
-                        // "../". The prefix is removed with Replace, so every occurrence of
-                        // "blobName/" in the name is stripped, not only the leading one.
-                        var pName = GetPathUnderFolder(targetPath, folderPrefix != null ? file.Name.Replace(folderPrefix, "") : file.Name);
+                        // "../". The name is taken after its leading "blobName/" prefix.
+                        var pName = GetPathUnderFolder(targetPath, folderPrefix != null ? file.Name.Substring(folderPrefix.Length) : file.Name);
 
                         bool fileUnzip = unzip && pName.EndsWith(".gz");
 

@@ -92,9 +92,8 @@ namespace Melmedex.Application.Azure
 				{
 					var file = (CloudBlob)item;
 					await file.FetchAttributesAsync();
-					// The name is made relative by removing every occurrence of the folder prefix,
-					// not just the leading one.
-					if (MatchingFile((folder != null) ? file.Name.Replace(folder, "") : file.Name, file, dateFilter, filters, excludes))
+					// The name is made relative by removing the leading folder prefix.
+					if (MatchingFile((folder != null) ? file.Name.Substring(folder.Length) : file.Name, file, dateFilter, filters, excludes))
 					{
 						await DoWork(file, ct);
 						ProcessedFileCount++;

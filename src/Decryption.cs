@@ -107,9 +107,7 @@ namespace Melmedex.Application.Azure
                     var plugidname = match.Groups[1].Value;
                     var keyname = match.Groups[2].Value;
                     DecryptorPlugin plugin = null;
-                    // Lookup uses the captured id as is, so ids with capitals never match the
-                    // lowercased plugin names.
-                    if (_plugins.TryGetValue(plugidname, out plugin))
+                    if (_plugins.TryGetValue(plugidname.ToLowerInvariant(), out plugin))
                     {
                         var aes = await plugin.GetSessionBlobKeyAsync(session, blob, keyname, de.Value);
                         if (aes != null)
@@ -137,7 +135,7 @@ namespace Melmedex.Application.Azure
                     var plugidname = match.Groups[1].Value;
                     var keyname = match.Groups[2].Value;
                     DecryptorPlugin plugin = null;
-                    if (_plugins.TryGetValue(plugidname, out plugin))
+                    if (_plugins.TryGetValue(plugidname.ToLowerInvariant(), out plugin))
                     {
                         var aes = await plugin.GetUserBlobKeyAsync(_region, blob, keyname, de.Value);
                         if(aes!=null)

@@ -70,7 +70,7 @@ namespace Melmedex.Application.Azure.Tests
                 {
                     Plugins =
                     {
-                        ["acc"] = typeof(ACCKeyDecryptorPlugin).GetTypeAndAssemblyName(),
+                        ["Vault"] = typeof(ACCKeyDecryptorPlugin).GetTypeAndAssemblyName(),
                         ["cert"] = typeof(AzureBatchCertificateDecryptorPlugin).GetTypeAndAssemblyName(),
                         ["remote"] = typeof(RemoteAccKeyDecryptorPlugin).GetTypeAndAssemblyName(),
                     }

@@ -42,7 +42,7 @@ namespace Melmedex.Application.Azure.Tests
         public async Task FolderUploadAndDownload_ChooseFiles_AndReachFullProgress()
         {
             var session = _platform.NewSession();
-            var source = NewFolder("a.txt", "b.log", "sub/c.txt", "old.txt");
+            var source = NewFolder("a.txt", "b.log", "main/c.txt", "old.txt");
             File.SetLastWriteTimeUtc(Path.Combine(source, "old.txt"), DateTime.UtcNow.AddDays(-2));
             var progress = new List<double>();
             ByteSize reported = default, total = default;
@@ -57,10 +57,10 @@ namespace Melmedex.Application.Azure.Tests
 
             var target = NewFolder();
             progress.Clear();
-            var down = await AzureHelper.DownloadFolderFromAzureAsync(session, session, new Uri(session.ContainerUri), false, "in", target, true, exclude: "a.txt",
+            var down = await AzureHelper.DownloadFolderFromAzureAsync(session, session, new Uri(session.ContainerUri), false, "in", target, true, filter: "main/.*;a.txt", exclude: "a.txt",
                 publishState: (m, v) => { progress.Add(v); return Task.CompletedTask; });
             Assert.Equal((1, 1), (down.TransCount, down.SkipCount));
-            Assert.Equal("content of sub/c.txt", File.ReadAllText(Path.Combine(target, "sub", "c.txt")));
+            Assert.Equal("content of main/c.txt", File.ReadAllText(Path.Combine(target, "main", "c.txt")));
             Assert.Equal(100, progress.Last());
             var some = AzureHelper.DownloadFolderFromAzure(session, session, new Uri(session.ContainerUri), false, "in", target, false, fileList: new List<string>() { "a.txt", "b.log" });
             Assert.Equal((1, 1), (some.TransCount, some.SkipCount));
@@ -98,7 +98,7 @@ namespace Melmedex.Application.Azure.Tests
 
             var wrappers = new Dictionary<string, Func<Aes, Tuple<byte[], byte[]>>>()
             {
-                ["accek_acc_" + session.PublicKeyVersion] = aes => Tuple.Create(session.EncryptSymmetricKey(aes.Key), session.EncryptSymmetricKey(aes.IV)),
+                ["accek_Vault_" + session.PublicKeyVersion] = aes => Tuple.Create(session.EncryptSymmetricKey(aes.Key), session.EncryptSymmetricKey(aes.IV)),
                 ["accek_cert_" + certificate.Thumbprint] = aes => Tuple.Create(certKey.Encrypt(aes.Key, RSAEncryptionPadding.OaepSHA1), certKey.Encrypt(aes.IV, RSAEncryptionPadding.OaepSHA1)),
                 ["accek_remote_k1"] = aes => Tuple.Create(aes.Key, aes.IV),
             };
@@ -119,6 +119,8 @@ namespace Melmedex.Application.Azure.Tests
                 var decryptor = ServiceCollection.Instance.GetService<DecryptorService>().CreateDecryptor();
                 await AzureHelper.DownloadFolderFromAzureAsync(session, session, new Uri(session.ContainerUri), false, folder, target, false, decryptor: decryptor);
                 Assert.Equal("content of secret.txt", File.ReadAllText(Path.Combine(target, "secret.txt")));
+                if (folder == "cert")
+                    Assert.NotNull(await decryptor.GetUserBlobKeyAsync(blob.Name, new Dictionary<string, string>() { ["accek_Cert_" + certificate.Thumbprint] = blob.Metadata[wrapper.Key] }));
             }
         }
 
@@ -149,18 +151,18 @@ namespace Melmedex.Application.Azure.Tests
         {
             var session = _platform.NewSession();
             var container = Container(session);
-            foreach (var name in new[] { "l/a.txt", "l/b.log", "l/sub/c.txt" })
+            foreach (var name in new[] { "l/a.txt", "l/b.log", "l/all/c.txt" })
                 await container.GetBlockBlobReference(name).UploadTextAsync(name);
             var encrypted = container.GetBlockBlobReference("l/a.txt");
             encrypted.Metadata["accek_acc_v1"] = "[]";
             await encrypted.SetMetadataAsync();
 
             var content = await AzureHelper.ListFolderContentAsync(new Uri(session.ContainerUri), "l", @".*\.txt", null, false, m => { });
-            Assert.Equal(new[] { "sub" }, content.Folders);
+            Assert.Equal(new[] { "all" }, content.Folders);
             var file = content.Files.Single();
             Assert.Equal(("a.txt", 7L, true), (file.Name, file.Size, file.Encrypted));
             var flat = await AzureHelper.ListFolderContentAsync(container, "l", null, "b.log", true, m => { });
-            Assert.Equal(new[] { "a.txt", "sub/c.txt" }, flat.Files.Select(f => f.Name));
+            Assert.Equal(new[] { "a.txt", "all/c.txt" }, flat.Files.Select(f => f.Name));
             Assert.Equal(3, (await AzureHelper.GetBlobItemsAsync(container, "l", false)).Count);
 
             await AzureHelper.DeleteFolderFromAzure(new Uri(session.ContainerUri), "l");
