@@ -418,10 +418,9 @@ namespace Melmedex.Application.Azure
 						SessionSummaryStore.PushToPropertyList(session.GetId(), "Resources", encRes2);
 					}
 				}
-
-				// Runs once per resource, so statistics are stored again on each pass.
-				StatsHelper.StoreAnalyticsSessionSummary(ss, azureQueue, azureImage);
 			}
+
+			StatsHelper.StoreAnalyticsSessionSummary(ss, azureQueue, azureImage);
 		}
 	}
 }

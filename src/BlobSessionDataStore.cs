@@ -108,8 +108,7 @@ namespace Melmedex.Application.Azure
           var bsonDoc = obj as BsonDocument;
           var v = GetNestedBsonValue(bsonDoc, k);
 
-          // Enum filter values are compared as their names because the document side is mapped to
-          // plain .NET values.
+          // Enum filter values are compared as their names, as the platform stores enums.
           object v2 = v == null ? null : BsonTypeMapper.MapToDotNetValue(v);
           if (o is Enum)
             o = o.ToString();
@@ -295,8 +294,7 @@ namespace Melmedex.Application.Azure
     }
 
     /// <summary>
-    /// With a null filter nothing is counted, so the result is 0 even though every blob is still
-    /// downloaded.
+    /// With a null filter every object is counted.
     /// </summary>
     public override long Count(SearchFilter searchFilter)
     {
@@ -304,7 +302,9 @@ namespace Melmedex.Application.Azure
       LoopOnBlobs(_container, _directory, async blob =>
       {
         string data = await blob.DownloadTextAsync();
-        if (searchFilter != null)
+        if (searchFilter == null)
+          count += 1;
+        else
         {
           var bsonDocument = BsonSerializer.Deserialize<BsonDocument>(data);
           if (CheckFilterNode(searchFilter.Tree, bsonDocument))

@@ -17,7 +17,10 @@ namespace Melmedex.Application.Azure.Tests
     {
         public string Key { get; set; }
         public int Level { get; set; }
+        public Phase Phase { get; set; }
     }
+
+    public enum Phase { Mesh, Solve }
 
     public class Item
     {

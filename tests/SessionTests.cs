@@ -107,8 +107,8 @@ namespace Melmedex.Application.Azure.Tests
         {
             var session = _platform.NewSession();
             var store = _platform.Sessions.CreateDataStore(session, "results");
-            store.StoreObject("a", new Item() { Id = "a", Name = "x", Version = "1", Tags = { new Tag() { Key = "t1" }, new Tag() { Key = "t2", Level = 2 } }, Props = { ["p"] = "1", ["q"] = "2" } });
-            store.StoreObject("b", new Item() { Id = "b", Name = "x", Version = "2" });
+            store.StoreObject("a", new Item() { Id = "a", Name = "x", Version = "1", Tags = { new Tag() { Key = "t1" }, new Tag() { Key = "t2", Level = 2, Phase = Phase.Solve } }, Props = { ["p"] = "1", ["q"] = "2" } });
+            store.StoreObject("b", new Item() { Id = "b", Name = "x", Version = "2", Main = { Phase = Phase.Solve } });
             store.UpdateObject("c", new Item() { Id = "c", Name = "y" });
 
             Assert.Equal("x", store.GetObjectById<Item>("a").Name);
@@ -116,6 +116,9 @@ namespace Melmedex.Application.Azure.Tests
             var either = new SearchFilter(typeof(Item), new SearchFilterNodeOperator(OperatorType.Or, new SearchFilterNodeValue("Name", "y"), new SearchFilterNodeValue("Version", "1")));
             Assert.Equal(new[] { "a", "c" }, store.Search(either, typeof(Item)).Cast<Item>().Select(i => i.Id).OrderBy(i => i));
             Assert.Equal(2, store.Count(either));
+            Assert.Equal(3, store.Count(null));
+            var solving = new SearchFilter(typeof(Item), new SearchFilterNodeValue("Main.Phase", Phase.Solve));
+            Assert.Equal((1, 1L), (store.Search(solving, typeof(Item)).Count(), store.Count(solving)));
             var tagged = new SearchFilter(typeof(Item), new SearchFilterNodeArrayMatch("Tags", new SearchFilterNodeValue("Level", 2)));
             Assert.Equal("a", store.Search(tagged, typeof(Item)).Cast<Item>().Single().Id);
 
@@ -123,7 +126,7 @@ namespace Melmedex.Application.Azure.Tests
             store.PushToPropertyList("a", "Labels", "l1");
             store.PushToPropertyList("a", "Labels", "l2");
             store.PullFromPropertyList("a", "Labels", "l1");
-            store.PullFromPropertyListWithFilter<Tag>("a", "Tags", new SearchFilter(typeof(Tag), new SearchFilterNodeValue("Key", "t2")));
+            store.PullFromPropertyListWithFilter<Tag>("a", "Tags", new SearchFilter(typeof(Tag), new SearchFilterNodeValue("Phase", Phase.Solve)));
             store.PullFromDictionary("a", "Props", "p");
             var a = store.GetObjectById<Item>("a");
             Assert.Equal(("main", "l2", "t1", "q"), (a.Main.Key, a.Labels.Single(), a.Tags.Single().Key, a.Props.Keys.Single()));
@@ -179,6 +182,9 @@ namespace Melmedex.Application.Azure.Tests
             Assert.Equal(("cert1", null), (certificate.CertificateToDelete, certificate.File));
             var stats = ServiceCollection.Instance.GetService<DataStoreService>().Create(StatsHelper.StoreName, new MemoryDataStoreSettings());
             Assert.Equal("q1", stats.GetObjectById<AnalyticsSessionSummary>(session.GetId()).QueueName);
+            var bare = _platform.NewSession();
+            await _platform.Sessions.CleanResourcesAsync(bare);
+            Assert.Equal("acme", stats.GetObjectById<AnalyticsSessionSummary>(bare.GetId()).CustomerId);
         }
 
         [Fact]

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Concurrent;
 using Melmedex.Tools.Common;
+using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
+using MongoDB.Bson.Serialization.Conventions;
 using MongoDB.Bson.Serialization.Serializers;
 
 namespace Melmedex.DataModel.Core
@@ -25,11 +27,12 @@ namespace Melmedex.DataModel.Core
 
         /// <summary>
         /// Stores serialize the platform's objects through BSON: its own types are allowed beside
-        /// the driver's defaults.
+        /// the driver's defaults, and enums are kept as their names.
         /// </summary>
         static DataStoreService()
         {
             BsonSerializer.RegisterSerializer(new ObjectSerializer(type => ObjectSerializer.DefaultAllowedTypes(type) || !(type.Namespace ?? "").StartsWith("System")));
+            ConventionRegistry.Register("EnumsAsNames", new ConventionPack() { new EnumRepresentationConvention(BsonType.String) }, type => true);
         }
 
         public DataStoreService(DataStoreServiceSettings settings) : base(settings)
