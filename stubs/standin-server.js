@@ -13,7 +13,7 @@ const apiToken = process.env.STANDIN_API_TOKEN || 'standin-token';
 
 const keys = new Map(); // name -> [{ version, privateKey, jwk, created }]
 const sessions = new Map(); // id -> session JSON text
-const blobKeys = new Map(); // "session|<id>|<blob>" or "user|<region>|<blob>" -> key JSON text
+const blobKeys = new Map(); // "session|<id>|<blob>" or "region|<region>|<blob>" -> key JSON text
 
 function send(res, status, body) {
   res.writeHead(status, { 'Content-Type': 'application/json; charset=utf-8' });
@@ -76,15 +76,16 @@ function handleApi(req, res, parts, url, body) {
     if (req.method === 'PUT') { sessions.set(parts[1], body); return send(res, 200, {}); }
     return sessions.has(parts[1]) ? send(res, 200, sessions.get(parts[1])) : send(res, 404, { error: 'Session not found.' });
   }
-  const kind = { sessionblobkey: 'session', userblobkey: 'user' }[parts[1]];
-  if (parts[0] === 'storage' && kind) {
+  // The field that names whose key it is: the session, or the user's region.
+  const field = { sessionblobkey: 'session', userblobkey: 'region' }[parts[1]];
+  if (parts[0] === 'storage' && field) {
     // PUT ...?session=&blob= (or region=) stores the key JSON; POST asks with form fields.
     if (req.method === 'PUT') {
-      blobKeys.set([kind, url.searchParams.get(kind === 'session' ? 'session' : 'region'), url.searchParams.get('blob')].join('|'), body);
+      blobKeys.set([field, url.searchParams.get(field), url.searchParams.get('blob')].join('|'), body);
       return send(res, 200, {});
     }
     const fields = formFields(req, body);
-    const key = blobKeys.get([kind, fields[kind === 'session' ? 'session' : 'region'], fields.blob].join('|'));
+    const key = blobKeys.get([field, fields[field], fields.blob].join('|'));
     return key ? send(res, 200, key) : send(res, 404, { error: 'Key not found.' });
   }
   send(res, 404, { error: 'Not found.' });

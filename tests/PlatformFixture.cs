@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Melmedex.Application.Azure;
@@ -114,6 +115,21 @@ namespace Melmedex.Application.Azure.Tests
                 put.Headers.Add("Authorization", "Bearer " + ApiToken);
                 (await client.SendAsync(put)).EnsureSuccessStatusCode();
             }
+        }
+
+        /// <summary>
+        /// A new local folder holding the files (paths relative to it), each with "content of " + its path.
+        /// </summary>
+        public static string NewFolder(params string[] files)
+        {
+            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            foreach (var file in files)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(dir, file)));
+                File.WriteAllText(Path.Combine(dir, file), "content of " + file);
+            }
+            Directory.CreateDirectory(dir);
+            return dir;
         }
 
         /// <summary>

@@ -112,10 +112,7 @@ namespace Melmedex.Application.Azure.Tests
         [Fact]
         public async Task FileIterators_MatchRelativePaths_AndCountSkipped()
         {
-            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
-            Directory.CreateDirectory(Path.Combine(dir.FullName, "sub"));
-            foreach (var name in new[] { "a.txt", "b.log", "sub/c.txt", "old.txt" })
-                File.WriteAllText(Path.Combine(dir.FullName, name), name);
+            var dir = new DirectoryInfo(PlatformFixture.NewFolder("a.txt", "b.log", "sub/c.txt", "old.txt"));
             File.SetLastWriteTimeUtc(Path.Combine(dir.FullName, "old.txt"), DateTime.UtcNow.AddDays(-2));
 
             var seen = new List<string>();

@@ -24,25 +24,13 @@ namespace Melmedex.Application.Azure.Tests
             _platform = platform;
         }
 
-        private static string NewFolder(params string[] files)
-        {
-            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            foreach (var file in files)
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(dir, file)));
-                File.WriteAllText(Path.Combine(dir, file), "content of " + file);
-            }
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
         private static CloudBlobContainer Container(AzureSession session) => new CloudBlobContainer(new Uri(session.ContainerUri));
 
         [Fact]
         public async Task FolderUploadAndDownload_ChooseFiles_AndReachFullProgress()
         {
             var session = _platform.NewSession();
-            var source = NewFolder("a.txt", "b.log", "main/c.txt", "old.txt");
+            var source = PlatformFixture.NewFolder("a.txt", "b.log", "main/c.txt", "old.txt");
             File.SetLastWriteTimeUtc(Path.Combine(source, "old.txt"), DateTime.UtcNow.AddDays(-2));
             var progress = new List<double>();
             ByteSize reported = default, total = default;
@@ -55,7 +43,7 @@ namespace Melmedex.Application.Azure.Tests
             var listed = AzureHelper.UploadFolderToAzure(session, session.ContainerUri, source, "in", false, fileList: new List<string>() { "a.txt", "nope.txt" });
             Assert.Equal((1, 1), (listed.TransCount, listed.SkipCount));
 
-            var target = NewFolder();
+            var target = PlatformFixture.NewFolder();
             progress.Clear();
             var down = await AzureHelper.DownloadFolderFromAzureAsync(session, session, new Uri(session.ContainerUri), false, "in", target, true, filter: "main/.*;a.txt", exclude: "a.txt",
                 publishState: (m, v) => { progress.Add(v); return Task.CompletedTask; });
@@ -77,7 +65,7 @@ namespace Melmedex.Application.Azure.Tests
                     zip.Write(Encoding.UTF8.GetBytes("inflated"));
                 await Container(session).GetBlockBlobReference("z/data.txt.gz").UploadFromByteArrayAsync(gz.ToArray(), 0, (int)gz.Length);
             }
-            var target = NewFolder();
+            var target = PlatformFixture.NewFolder();
             await AzureHelper.DownloadFolderFromAzureAsync(session, session, new Uri(session.ContainerUri), true, "z", target, false);
             Assert.Equal(new[] { "data.txt" }, Directory.GetFiles(target).Select(Path.GetFileName));
             Assert.Equal("inflated", File.ReadAllText(Path.Combine(target, "data.txt")));
@@ -91,7 +79,7 @@ namespace Melmedex.Application.Azure.Tests
         {
             var session = _platform.NewSession("alice", "secure");
             var certificate = new CertificateRequest("CN=batch", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
-            var certificates = NewFolder();
+            var certificates = PlatformFixture.NewFolder();
             File.WriteAllBytes(Path.Combine(certificates, "sha1-" + certificate.Thumbprint.ToLowerInvariant() + ".pfx"), certificate.Export(X509ContentType.Pfx, "<pfx-password>"));
             Environment.SetEnvironmentVariable("AZ_BATCH_CERTIFICATES_DIR", certificates);
             var certKey = certificate.GetRSAPublicKey();
@@ -102,7 +90,7 @@ namespace Melmedex.Application.Azure.Tests
                 ["accek_cert_" + certificate.Thumbprint] = aes => Tuple.Create(certKey.Encrypt(aes.Key, RSAEncryptionPadding.OaepSHA1), certKey.Encrypt(aes.IV, RSAEncryptionPadding.OaepSHA1)),
                 ["accek_remote_k1"] = aes => Tuple.Create(aes.Key, aes.IV),
             };
-            var source = NewFolder("secret.txt");
+            var source = PlatformFixture.NewFolder("secret.txt");
             foreach (var wrapper in wrappers)
             {
                 var aes = Aes.Create();
@@ -115,7 +103,7 @@ namespace Melmedex.Application.Azure.Tests
                 await PlatformFixture.PutToApiAsync("storage/sessionblobkey?session=" + session.GetId() + "&blob=" + folder + "/secret.txt",
                     JsonConvert.SerializeObject(Tuple.Create(aes.Key, aes.IV)));
 
-                var target = NewFolder();
+                var target = PlatformFixture.NewFolder();
                 var decryptor = ServiceCollection.Instance.GetService<DecryptorService>().CreateDecryptor();
                 await AzureHelper.DownloadFolderFromAzureAsync(session, session, new Uri(session.ContainerUri), false, folder, target, false, decryptor: decryptor);
                 Assert.Equal("content of secret.txt", File.ReadAllText(Path.Combine(target, "secret.txt")));
@@ -137,7 +125,7 @@ namespace Melmedex.Application.Azure.Tests
         public async Task FileUploadAndDownload_ReplaceTheTarget()
         {
             var session = _platform.NewSession();
-            var dir = NewFolder("short.txt");
+            var dir = PlatformFixture.NewFolder("short.txt");
             var target = Path.Combine(dir, "target.txt");
             File.WriteAllText(target, "a much longer text than the blob");
 
